@@ -804,16 +804,15 @@ namespace Mivolix.DocumentCapture.Action
 						}
 						
 						Upload(fileName);
+						i++;
 
 						// 진행 상태
 						if (ProgressChanged != null)
 						{
-							// Progress is reported before i is incremented. So with 4 files it
-							// reports 0, 25, 50 and 75, and never 100.
+							// The file just uploaded is counted, so with 4 files it reports 25,
+							// 50, 75 and 100.
 							ProgressChanged(this, new ProgressChangedEventArgs((100 * i) / m_FileList.Count, null));
 						}
-
-						i++;
 					}
 					catch (Exception ex)
 					{
