@@ -20,7 +20,7 @@ namespace Mivolix.Action
 	/// </summary>
 	public static class EncryptUtility
 	{
-		public const string Encoded = "Encoded";
+		internal const string Encoded = "Encoded";
 
 		public static void WriteEncodeTextToXml(XmlWriter writer, string name, string text, string key)
 		{
@@ -40,7 +40,7 @@ namespace Mivolix.Action
 			}
 		}
 
-		public static string DecodeText(string encoded, string key)
+		internal static string DecodeText(string encoded, string key)
 		{
 			byte[] data = Convert.FromBase64String(encoded);
 			using (Aes aes = Create(key))
