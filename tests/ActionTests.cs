@@ -103,13 +103,16 @@ namespace PicasaAction.Tests
 		{
 			PicasaActionImpl action = SignedIn();
 			action.ImageSize = ImageSize.Size_800;
-			action.AlbumName = "Upload " + Guid.NewGuid();
+			action.AlbumName = "Upload & <" + Guid.NewGuid() + ">";
 			string png = MakeImage("small.png", 40, 30, ImageFormat.Png);
 			action.AddFile(new ActionFileInfo(MakeImage("large.jpg", 1200, 900, ImageFormat.Jpeg)));
 			action.AddFile(new ActionFileInfo(png));
 			List<int> progress = new List<int>();
 			action.ProgressChanged += (sender, e) => progress.Add(e.ProgressPercentage);
-			action.DoAction();
+			using (new FileStream(png, FileMode.Open, FileAccess.Read, FileShare.Read))
+			{
+				action.DoAction();
+			}
 
 			string album = Path.Combine(s_Folder, action.AlbumId);
 			using (Bitmap large = new Bitmap(Path.Combine(album, "large.jpg")))
@@ -127,6 +130,11 @@ namespace PicasaAction.Tests
 			again.DoAction();
 			Assert.Equal(action.AlbumId, again.AlbumId);
 			Assert.Single(again.GetAlbumList(), a => a.Name == action.AlbumName);
+
+			again.AlbumId = "deleted";
+			again.AlbumName = "New " + Guid.NewGuid();
+			again.DoAction();
+			Assert.True(File.Exists(Path.Combine(s_Folder, again.AlbumId, "small.png")));
 
 			again.AlbumId = "unknown";
 			again.AlbumName = string.Empty;

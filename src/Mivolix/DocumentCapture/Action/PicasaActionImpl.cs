@@ -198,7 +198,7 @@ namespace Mivolix.DocumentCapture.Action
 			httpWebRequest.ContentLength = new FileInfo(fileName).Length;
 			httpWebRequest.Headers.Add(Con.Authorization, TokenType + " " + AccessToken);
 
-			using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
+			using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				byte[] bytes = new byte[fileStream.Length];
 				fileStream.Read(bytes, 0, (int)fileStream.Length);
@@ -853,6 +853,8 @@ namespace Mivolix.DocumentCapture.Action
 
 			if (!string.IsNullOrEmpty(AlbumName))
 			{
+				// The stored id is not in the list, so the album is found by name or created.
+				AlbumId = string.Empty;
 				foreach (AlbumInfo info in list)
 				{
 					if (info.Name == AlbumName)
@@ -861,8 +863,6 @@ namespace Mivolix.DocumentCapture.Action
 						break;
 					}
 				}
-				// AlbumId is still set here when a stale id was not found. In that case no album
-				// is created and the stale id stays.
 				if (string.IsNullOrEmpty(AlbumId))
 				{
 					AlbumId = InserAlbum(AlbumName);
@@ -888,7 +888,7 @@ namespace Mivolix.DocumentCapture.Action
 				httpWebRequest.ContentType = Con.AtomXml;
 
 				string atom = Con.InsertAlbum;
-				atom = string.Format(atom, s);
+				atom = string.Format(atom, System.Security.SecurityElement.Escape(s));
 
 				byte[] byteArray = Encoding.UTF8.GetBytes(atom);
 				httpWebRequest.ContentLength = byteArray.Length;
