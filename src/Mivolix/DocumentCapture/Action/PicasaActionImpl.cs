@@ -798,7 +798,7 @@ namespace Mivolix.DocumentCapture.Action
 						
 
 						// 2016 추가, 로그인이 안된상태의 작업이 있다면 여기서계속 실패함
-						if ((CheckAccessToken(AccessToken) == false) && (RefreshAccessToken(this.RefreshToken) == true) && (CheckAccessToken(AccessToken) == false))
+						if ((CheckAccessToken(AccessToken) == false) && ((RefreshAccessToken(this.RefreshToken) == false) || (CheckAccessToken(AccessToken) == false)))
 						{
 							throw new ActionException(Resources.User_request_is_aborted);
 						}
@@ -944,8 +944,8 @@ namespace Mivolix.DocumentCapture.Action
 							{
 								string dest = Path.Combine(path, Path.GetFileName(fileName));
 
-								// The source format is kept for JPEG and PNG. Any other format is
-								// saved with the default encoder.
+								// The source format is kept, so the extension still names the
+								// content type.
 								if (b.RawFormat.Equals(ImageFormat.Jpeg))
 								{
 									rb.Save(dest, ImageFormat.Jpeg);
@@ -956,7 +956,7 @@ namespace Mivolix.DocumentCapture.Action
 								}
 								else
 								{
-									rb.Save(dest);
+									rb.Save(dest, b.RawFormat);
 								}
 								fileName = dest;
 
