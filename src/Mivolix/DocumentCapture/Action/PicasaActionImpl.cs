@@ -24,14 +24,14 @@ using PicasaAction.Properties;
 namespace Mivolix.DocumentCapture.Action
 {
 	/// <summary>
+	/// Picasa 웹 앨범을 사용하는 액션 구현체.
+	/// </summary>
+	/// <remarks>
 	/// Settings are stored as XML through IXmlSerializable, and the access and refresh tokens are
 	/// written in encoded form. An empty AccessToken makes DoAction run the sign-in dialog before
 	/// any upload.
-	/// </summary>
+	/// </remarks>
 	[XmlRoot("PicasaAction")]
-	/// <summary>
-	/// Picasa 웹 앨범을 사용하는 액션 구현체.
-	/// </summary>
 	public class PicasaActionImpl : IAction, IXmlSerializable
 	{
 		#region FIELDS
