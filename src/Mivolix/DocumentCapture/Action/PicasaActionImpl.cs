@@ -393,8 +393,7 @@ namespace Mivolix.DocumentCapture.Action
 			{
 				if (n is XmlElement)
 				{
-					string s = ((XmlElement)n).InnerText;
-					return s;
+					return ((XmlElement)n).InnerText;
 				}
 			}
 
@@ -413,8 +412,7 @@ namespace Mivolix.DocumentCapture.Action
 			{
 				if (n is XmlElement)
 				{
-					string s = ((XmlElement)n).InnerText;
-					return s;
+					return ((XmlElement)n).InnerText;
 				}
 			}
 
@@ -447,8 +445,7 @@ namespace Mivolix.DocumentCapture.Action
 				{
 					string json = streamReader.ReadToEnd();
 					JsonData jsdata= JsonMapper.ToObject(json);
-					string expires_in_sec = jsdata["expires_in"].ToString();
-					int n = int.Parse(expires_in_sec);
+					int.Parse(jsdata["expires_in"].ToString());
 
 				}
 				return true;
@@ -495,8 +492,7 @@ namespace Mivolix.DocumentCapture.Action
 			{
 				string json = sr.ReadToEnd();
 
-				JsonData jsdata;
-				jsdata = JsonMapper.ToObject(json);
+				JsonData jsdata = JsonMapper.ToObject(json);
 
 				TokenType = jsdata["token_type"].ToString();
 				// Only this exchange stores a refresh token. A refresh later keeps the one stored
@@ -584,8 +580,8 @@ namespace Mivolix.DocumentCapture.Action
 
 			try
 			{
-				float nPercentW = ((float)width / (float)imgToResize.Width);
-				float nPercentH = ((float)height / (float)imgToResize.Height);
+				float nPercentW = ((float)width / imgToResize.Width);
+				float nPercentH = ((float)height / imgToResize.Height);
 
 				float nPercent = Math.Min(nPercentW, nPercentH);
 
@@ -629,7 +625,7 @@ namespace Mivolix.DocumentCapture.Action
 						}
 					}
 				}
-				return (Image)b;
+				return b;
 			}
 			catch (System.IO.IOException)
 			{
@@ -656,13 +652,13 @@ namespace Mivolix.DocumentCapture.Action
 		private static void ExtraSlowResizeImage(Image imgToResize, int width, int height, Bitmap b, float nPercentW, float nPercentH)
 		{
 			Bitmap bi = (Bitmap)imgToResize;
-			byte[] destLine = new byte[((int)Math.Ceiling((float)nPercentW)) * 4 + 1];
+			byte[] destLine = new byte[((int)Math.Ceiling(nPercentW)) * 4 + 1];
 			int i;
 			for (i = 0; i < destLine.Length; i++)
 			{
 				destLine[i] = 0;
 			}
-			byte[] sourceLine = new byte[((Bitmap)imgToResize).Width * 4 + 1];
+			byte[] sourceLine = new byte[bi.Width * 4 + 1];
 			for (int y = 0; y < nPercentH; y++)
 			{
 				BitmapData sourceData = null;
@@ -675,7 +671,7 @@ namespace Mivolix.DocumentCapture.Action
 					int sourceLineIndex = (int)((y * bi.Height) / nPercentH);
 					sourceData = bi.LockBits(new Rectangle(0, Math.Min(sourceLineIndex, bi.Height - 1), bi.Width, 1),
 						ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
-					Marshal.Copy(sourceData.Scan0, sourceLine, 0, (bi.Width) * 4);
+					Marshal.Copy(sourceData.Scan0, sourceLine, 0, bi.Width * 4);
 					// 한개의 Line씩 그리자.
 					for (i = 0; i < nPercentW; i++)
 					{
@@ -880,15 +876,12 @@ namespace Mivolix.DocumentCapture.Action
 			{
 
 
-				HttpWebRequest httpWebRequest = null;
-
-				httpWebRequest = MakeRequest(Con.Post, Con.AlbumFeedURI);
+				HttpWebRequest httpWebRequest = MakeRequest(Con.Post, Con.AlbumFeedURI);
 				httpWebRequest.Proxy = WebRequest.DefaultWebProxy;
 				httpWebRequest.Headers.Add(Con.Authorization, TokenType + " " + AccessToken);
 				httpWebRequest.ContentType = Con.AtomXml;
 
-				string atom = Con.InsertAlbum;
-				atom = string.Format(atom, System.Security.SecurityElement.Escape(s));
+				string atom = string.Format(Con.InsertAlbum, System.Security.SecurityElement.Escape(s));
 
 				byte[] byteArray = Encoding.UTF8.GetBytes(atom);
 				httpWebRequest.ContentLength = byteArray.Length;
@@ -902,10 +895,7 @@ namespace Mivolix.DocumentCapture.Action
 
 				using (StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream()))
 				{
-					XmlDocument xd = new XmlDocument();
-					string xml = sr.ReadToEnd();
-					xd.LoadXml(xml);
-					List<AlbumInfo> lst = GetAlbumList(xml);
+					List<AlbumInfo> lst = GetAlbumList(sr.ReadToEnd());
 					if (lst.Count > 0)
 					{
 						return lst[0].Id;
