@@ -861,7 +861,7 @@ namespace Mivolix.DocumentCapture.Action
 				}
 				if (string.IsNullOrEmpty(AlbumId))
 				{
-					AlbumId = InserAlbum(AlbumName);
+					AlbumId = InsertAlbum(AlbumName);
 				}
 			}
 		}
@@ -870,7 +870,7 @@ namespace Mivolix.DocumentCapture.Action
 		/// </summary>
 		/// <param name="s"></param>
 		/// <returns>반환 오류시 string.Empty</returns>
-		private string InserAlbum(string s)
+		private string InsertAlbum(string s)
 		{
 			try
 			{
