@@ -936,18 +936,7 @@ namespace Mivolix.DocumentCapture.Action
 
 								// The source format is kept, so the extension still names the
 								// content type.
-								if (b.RawFormat.Equals(ImageFormat.Jpeg))
-								{
-									rb.Save(dest, ImageFormat.Jpeg);
-								}
-								else if (b.RawFormat.Equals(ImageFormat.Png))
-								{
-									rb.Save(dest, ImageFormat.Png);
-								}
-								else
-								{
-									rb.Save(dest, b.RawFormat);
-								}
+								rb.Save(dest, b.RawFormat);
 								fileName = dest;
 
 							}
